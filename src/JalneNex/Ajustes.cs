@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace JalneNex {
@@ -77,7 +76,7 @@ namespace JalneNex {
 
         public static Ajustes Cargar() {
             try {
-                Ajustes a = new JavaScriptSerializer().Deserialize<Ajustes>(File.ReadAllText(Ruta, Encoding.UTF8));
+                Ajustes a = new JavaScriptSerializer().Deserialize<Ajustes>(File.ReadAllText(Ruta));
                 if (a != null) return a;
             } catch (Exception) { }
             return new Ajustes();
@@ -85,7 +84,7 @@ namespace JalneNex {
 
         public void Guardar() {
             Directory.CreateDirectory(carpeta);
-            File.WriteAllText(Ruta, new JavaScriptSerializer().Serialize(this), Encoding.UTF8);
+            File.WriteAllText(Ruta, new JavaScriptSerializer().Serialize(this));
         }
 
         public static void Borrar() {

@@ -21,6 +21,10 @@ namespace System.Speech.Synthesis {
         public bool Enabled { get { return true; } }
     }
 
+    /// <summary>Lo que devuelve SpeakAsync (aquí no se usa más que como firma).</summary>
+    public class Prompt {
+    }
+
     public sealed class SpeechSynthesizer : IDisposable {
         private VoiceInfo voz;
         private string archivo;
@@ -56,8 +60,9 @@ namespace System.Speech.Synthesis {
 
         public void Speak(string textToSpeak) { Hablar(textToSpeak).WaitForExit(); }
 
-        public void SpeakAsync(string textToSpeak) {
+        public Prompt SpeakAsync(string textToSpeak) {
             lock (hablando) hablando.Add(Hablar(textToSpeak));
+            return new Prompt();
         }
 
         public void SpeakAsyncCancelAll() {
