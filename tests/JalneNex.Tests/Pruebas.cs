@@ -83,6 +83,15 @@ namespace JalneNex.Tests {
         }
 
         [Fact]
+        public void Voz_HablaYCallaConLaVozEnEspanol() {
+            using (Voz v = new Voz()) {
+                Assert.True(v.Disponible);
+                v.Decir("Aviso de ger. Prueba.");
+                v.Callar();
+            }
+        }
+
+        [Fact]
         public void InstalarEnYLimpiar_CopiaElProgramaYLuegoLoBorraCuandoTerminaElProceso() {
             string carpeta = Path.Combine(dir, "programa");
             Assert.Equal(0, Correr("--instalar-en \"" + carpeta + "\""));
