@@ -30,7 +30,10 @@ namespace System.Speech.Synthesis {
         private string archivo;
         private readonly List<Process> hablando = new List<Process>();
 
+        private ReadOnlyCollection<InstalledVoice> instaladas;
+
         public ReadOnlyCollection<InstalledVoice> GetInstalledVoices() {
+            if (instaladas != null) return instaladas; // SelectVoice las vuelve a pedir: espeak-ng se consulta una vez
             List<InstalledVoice> voces = new List<InstalledVoice>();
             Process p = Iniciar("--voices", null, true);
             string linea;
@@ -45,7 +48,7 @@ namespace System.Speech.Synthesis {
                 voces.Add(new InstalledVoice(v));
             }
             p.WaitForExit();
-            return voces.AsReadOnly();
+            return instaladas = voces.AsReadOnly();
         }
 
         public void SelectVoice(string name) {
