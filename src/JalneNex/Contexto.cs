@@ -344,7 +344,7 @@ namespace JalneNex {
             foreach (object o in lista) {
                 Dictionary<string, object> d = o as Dictionary<string, object>;
                 if (d == null) continue;
-                Aviso a = Aviso.De_(d);
+                Aviso a = Aviso.DesdeDiccionario(d);
                 if (String.IsNullOrEmpty(a.Id)) continue;
                 actuales.Add(a.Id);
                 lock (vistos) {
@@ -483,7 +483,7 @@ namespace JalneNex {
                 if (arr == null) return;
                 foreach (object o in arr) {
                     Dictionary<string, object> d = o as Dictionary<string, object>;
-                    if (d != null) historial.Add(Aviso.De_(d));
+                    if (d != null) historial.Add(Aviso.DesdeDiccionario(d));
                 }
             } catch (Exception e) { Registro.Error("historial", e); }
         }

@@ -80,7 +80,7 @@ namespace JalneNex {
         public bool Urgente, YaVisto;
         public DateTime Creado;
 
-        public static Aviso De_(Dictionary<string, object> d) {
+        public static Aviso DesdeDiccionario(Dictionary<string, object> d) {
             Aviso a = new Aviso();
             a.Id = Texto(d, "id");
             a.De = Texto(d, "de");

@@ -110,14 +110,14 @@ namespace JalneNex.Tests {
             Aviso a = new Aviso();
             a.Id = "17"; a.De = "ger"; a.Mensaje = "Hola"; a.Urgente = true; a.YaVisto = true;
             a.Creado = new DateTime(2026, 12, 11, 9, 30, 0, DateTimeKind.Local);
-            Aviso b = Aviso.De_((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
+            Aviso b = Aviso.DesdeDiccionario((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
                 new JavaScriptSerializer().Serialize(a.ADiccionario())));
             Assert.Equal(new object[] { a.Id, a.De, a.Mensaje, a.Urgente, a.YaVisto, a.Creado },
                          new object[] { b.Id, b.De, b.Mensaje, b.Urgente, b.YaVisto, b.Creado });
 
             Dictionary<string, object> d = new Dictionary<string, object>();
             d["creado"] = "2026-12-11T11:30:00+02:00";
-            Assert.Equal(new DateTime(2026, 12, 11, 9, 30, 0, DateTimeKind.Utc).ToLocalTime(), Aviso.De_(d).Creado);
+            Assert.Equal(new DateTime(2026, 12, 11, 9, 30, 0, DateTimeKind.Utc).ToLocalTime(), Aviso.DesdeDiccionario(d).Creado);
         }
 
         [Fact]
